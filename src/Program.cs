@@ -77,7 +77,7 @@ internal static class Program
         // On an update, this box is hidden and simply mirrors whether a desktop shortcut already
         // exists. Install then keeps or deletes the shortcut to match.
         panel.Children.Add(desktop = new CheckBox { Content = SetupText.S("Create a desktop shortcut", "Пряк път на работния плот"), IsChecked = !Updating || File.Exists(Path.Combine(Product.DesktopFolder, Product.Shortcut + ".lnk")), Foreground = foreground, Margin = new Thickness(0, 4, 0, 12) });
-        legacy = new CheckBox { Content = new TextBlock { Text = SetupText.S("Remove the earlier test version (" + Product.LegacyName + ") of this Windows account — orders and settings are kept", "Премахване на по-ранната тестова версия (" + Product.LegacyName + ") от този акаунт — поръчките и настройките се запазват"), TextWrapping = TextWrapping.Wrap, Foreground = foreground }, IsChecked = true, Margin = new Thickness(0, 0, 0, 12) };
+        panel.Children.Add(legacy = new CheckBox { Content = new TextBlock { Text = SetupText.S("Remove the earlier test version (" + Product.LegacyName + ") of this Windows account — orders and settings are kept", "Премахване на по-ранната тестова версия (" + Product.LegacyName + ") от този акаунт — поръчките и настройките се запазват"), TextWrapping = TextWrapping.Wrap, Foreground = foreground }, IsChecked = true, Margin = new Thickness(0, 0, 0, 12) });
         if (Updating) { legacy.IsChecked = false; desktop.Visibility = Visibility.Collapsed; }
         ProgressBar bar;
         panel.Children.Add(bar = new ProgressBar { Height = 16, Minimum = 0, Maximum = 100, Margin = new Thickness(0, 0, 0, 8) });
@@ -324,6 +324,8 @@ internal static class Program
         {
             try { File.Delete(temporary); } catch (IOException) { }
         }
+
+        if (RemoveLegacyPilot) LegacyPaths.Remove();
 
         progress?.Report((96, SetupText.S("Creating shortcuts…", "Създаване на преки пътища…")));
         var start = Path.Combine(Product.ProgramsFolder, Product.Name);
