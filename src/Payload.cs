@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using PhotoPrint.Setup;
 
 namespace PhotoPrint.Install;
 
@@ -18,8 +19,8 @@ internal static class Payload
     {
         ArgumentNullException.ThrowIfNull(setup);
         using var input = File.OpenRead(setup);
-        var trailer = new byte[TrailerLength];
         if (input.Length < TrailerLength) throw NoPackage(setup);
+        var trailer = new byte[TrailerLength];
         input.Seek(-TrailerLength, SeekOrigin.End);
         input.ReadExactly(trailer);
         var text = Encoding.ASCII.GetString(trailer);
@@ -38,8 +39,8 @@ internal static class Payload
             for (var done = 0L; done < length;)
             {
                 token.ThrowIfCancellationRequested();
-                var read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, length - done));
-                if (read == 0) throw NoPackage(setup);
+                var read = (int)Math.Min(buffer.Length, length - done);
+                input.ReadExactly(buffer, 0, read);
                 hash.AppendData(buffer, 0, read);
                 output.Write(buffer, 0, read);
                 done += read;
@@ -47,10 +48,9 @@ internal static class Payload
             }
         }
         if (!Convert.ToHexString(hash.GetHashAndReset()).Equals(expected, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("The installation package in " + setup + " is damaged.");
-        progress?.Report(100);
+            throw new InvalidDataException(SetupText.S("The installation package in " + setup + " is damaged.", "Инсталационният пакет в " + setup + " е повреден."));
     }
 
     private static InvalidDataException NoPackage(string setup) =>
-        new("No installation package was found in " + setup + ".");
+        new(SetupText.S("No installation package was found in " + setup + ".", "В " + setup + " няма инсталационен пакет."));
 }
