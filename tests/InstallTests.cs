@@ -12,6 +12,7 @@ namespace PhotoPrint.Setup.Tests;
 public sealed class InstallTests
 {
     private static readonly string TestRoot = Path.Combine(Path.GetTempPath(), "lornenor-setup-tests");
+    private static readonly string Work = Path.Combine(TestRoot, "work");
     private static readonly (string, string?) Executable = (Product.ExecutableFile, "new");
 
     // Product reads the test root once, so it is set before Product is first read.
@@ -20,7 +21,7 @@ public sealed class InstallTests
     public InstallTests()
     {
         if (Directory.Exists(TestRoot)) Directory.Delete(TestRoot, true);
-        Directory.CreateDirectory(Path.Combine(TestRoot, "work"));
+        Directory.CreateDirectory(Work);
         Program.RemoveLegacyPilot = true;
     }
 
@@ -67,7 +68,7 @@ public sealed class InstallTests
     public void BadPackages_KeepTheInstalledVersion()
     {
         Installed();
-        var plain = Path.Combine(TestRoot, "work", "plain.exe");
+        var plain = Path.Combine(Work, "plain.exe");
         File.WriteAllText(plain, "MZ no package");
         var damaged = Pack(Executable);
         var bytes = File.ReadAllBytes(damaged);
@@ -144,8 +145,7 @@ public sealed class InstallTests
     // A setup made as README says: a zip of the files (a null text makes a folder entry), appended by pack.sh.
     private static string Pack(params (string Name, string? Text)[] files)
     {
-        var work = Path.Combine(TestRoot, "work");
-        var zip = Path.Combine(work, "app.zip");
+        var zip = Path.Combine(Work, "app.zip");
         File.Delete(zip);
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             foreach (var (name, text) in files)
@@ -154,9 +154,9 @@ public sealed class InstallTests
                 if (text is not null)
                     using (var writer = new StreamWriter(entry.Open())) writer.Write(text);
             }
-        File.WriteAllText(Path.Combine(work, "Setup.exe"), "MZ setup");
-        var output = Path.Combine(work, Guid.NewGuid().ToString("N") + ".exe");
-        using var pack = Process.Start("bash", new[] { PackScript(), Path.Combine(work, "Setup.exe"), zip, output });
+        File.WriteAllText(Path.Combine(Work, "Setup.exe"), "MZ setup");
+        var output = Path.Combine(Work, Guid.NewGuid().ToString("N") + ".exe");
+        using var pack = Process.Start("bash", new[] { PackScript(), Path.Combine(Work, "Setup.exe"), zip, output });
         pack.WaitForExit();
         Assert.Equal(0, pack.ExitCode);
         return output;
