@@ -309,7 +309,9 @@ internal static class Program
                 // place with a single move.
                 MoveDirectoryWithRetry(app, backup);
             }
-            Directory.Move(staging, app);
+            try { Directory.Move(staging, app); }
+            // A failed swap puts the installed version back before staging is removed below.
+            catch when (backup != null) { Directory.Move(backup, app); throw; }
             // Deletion is best effort. A leftover app.old-* folder is removed by the stale sweep
             // on the next run.
             if (backup != null) TryDeleteDirectory(backup);

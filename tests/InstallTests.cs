@@ -83,6 +83,24 @@ public sealed class InstallTests
         Assert.Equal(new[] { "app" }, Directory.GetDirectories(Product.Root).Select(Path.GetFileName));
     }
 
+    // A leftover app.new that can't be moved (append-only, the Linux form of a locked folder) makes the swap fail
+    // after the installed version was moved aside.
+    [Fact]
+    public void AFailedSwap_PutsTheInstalledVersionBack()
+    {
+        Installed();
+        var staging = Path.Combine(Product.Root, "app.new");
+        Directory.CreateDirectory(staging);
+        Chattr("+a", staging);
+        try
+        {
+            Assert.Throws<UnauthorizedAccessException>(() => Program.Install(true, null, Pack(Executable), CancellationToken.None));
+
+            Assert.Equal("old", File.ReadAllText(Product.Executable));
+        }
+        finally { Chattr("-a", staging); }
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -160,6 +178,13 @@ public sealed class InstallTests
         pack.WaitForExit();
         Assert.Equal(0, pack.ExitCode);
         return output;
+    }
+
+    private static void Chattr(string flag, string folder)
+    {
+        using var chattr = Process.Start("chattr", new[] { flag, folder });
+        chattr.WaitForExit();
+        Assert.Equal(0, chattr.ExitCode);
     }
 
     private static string PackScript([CallerFilePath] string here = "") =>
