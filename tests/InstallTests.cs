@@ -91,14 +91,14 @@ public sealed class InstallTests
         Installed();
         var staging = Path.Combine(Product.Root, "app.new");
         Directory.CreateDirectory(staging);
-        Chattr("+a", staging);
+        Run("chattr", "+a", staging);
         try
         {
             Assert.Throws<UnauthorizedAccessException>(() => Program.Install(true, null, Pack(Executable), CancellationToken.None));
 
             Assert.Equal("old", File.ReadAllText(Product.Executable));
         }
-        finally { Chattr("-a", staging); }
+        finally { Run("chattr", "-a", staging); }
     }
 
     [Theory]
@@ -174,17 +174,15 @@ public sealed class InstallTests
             }
         File.WriteAllText(Path.Combine(Work, "Setup.exe"), "MZ setup");
         var output = Path.Combine(Work, Guid.NewGuid().ToString("N") + ".exe");
-        using var pack = Process.Start("bash", new[] { PackScript(), Path.Combine(Work, "Setup.exe"), zip, output });
-        pack.WaitForExit();
-        Assert.Equal(0, pack.ExitCode);
+        Run("bash", PackScript(), Path.Combine(Work, "Setup.exe"), zip, output);
         return output;
     }
 
-    private static void Chattr(string flag, string folder)
+    private static void Run(string command, params string[] arguments)
     {
-        using var chattr = Process.Start("chattr", new[] { flag, folder });
-        chattr.WaitForExit();
-        Assert.Equal(0, chattr.ExitCode);
+        using var process = Process.Start(command, arguments);
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
     }
 
     private static string PackScript([CallerFilePath] string here = "") =>
