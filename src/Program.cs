@@ -14,7 +14,7 @@ internal static class Program
 {
     private static readonly string Log = Path.Combine(Path.GetTempPath(), "LorneNorProfessional-Setup.log");
 
-        internal static bool RemoveLegacyPilot { get; set; } = true;
+    internal static bool RemoveLegacyPilot { get; set; } = true;
 
     [STAThread]
     public static int Main(string[] args)
@@ -435,5 +435,5 @@ internal static class Program
     /// shell rather than as a child of this setup process.
     /// </summary>
     private static void LaunchAsUser(string executable) =>
-        System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), "\"" + executable + "\"") { UseShellExecute = false });
+        Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), "\"" + executable + "\"") { UseShellExecute = false });
 }
