@@ -12,7 +12,7 @@ namespace PhotoPrint.Install;
 internal static class Payload
 {
     internal const string Marker = "PHOTOPRINT-PKG-1";
-    private const int TrailerLength = 20 + 64 + 16;
+    private static readonly int TrailerLength = 20 + 64 + Marker.Length;
 
     /// <summary>Copies the package out of setup to destination, reporting 0 to 100, and checks its hash.</summary>
     internal static void Extract(string? setup, string destination, IProgress<double>? progress, CancellationToken token)
