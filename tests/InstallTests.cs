@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using PhotoPrint.Install;
-using PhotoPrint.Setup;
 using Xunit;
 
 namespace PhotoPrint.Setup.Tests;
